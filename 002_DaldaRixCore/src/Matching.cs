@@ -12,8 +12,9 @@ public static partial class Matching
     {
         if (string.IsNullOrEmpty(value)) return "";
         string normalized;
-        // Invalid UTF-16 such as a lone surrogate throws here; such text then counts as empty.
-        try { normalized = value.Normalize(NormalizationForm.FormD); }
+        // Invalid UTF-16 such as a lone surrogate throws here; such text then counts as empty. Mono's
+        // Normalize lets it through, so the strict encoder checks it on every runtime.
+        try { normalized = value.Normalize(NormalizationForm.FormD); new UTF8Encoding(false, true).GetByteCount(value); }
         catch (ArgumentException) { return ""; }
         var result = new StringBuilder();
         // Starting true drops leading separators and collapses runs to one space: " Café-Noir! "
