@@ -124,7 +124,7 @@ internal static class Native
             // WARP is tried only when the hardware device fails, and only the second call's
             // HRESULT is thrown.
             if (hr < 0) Marshal.ThrowExceptionForHR(D3D11CreateDevice(0, 5, 0, 0x20, 0, 0, 7, out d3d, out _, out context));
-            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(d3d, in iid, out dxgi));
+            Marshal.ThrowExceptionForHR(Marshal.QueryInterface(d3d, ref iid, out dxgi));
             Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi, out winrt));
             return WinRT.MarshalInterface<IDirect3DDevice>.FromAbi(winrt);
         }
@@ -229,7 +229,7 @@ internal sealed class DeckOcr : IDisposable
             graphics.DrawImage(work,new Rectangle(0,0,upscaled.Width,upscaled.Height),0,0,work.Width,work.Height,GraphicsUnit.Pixel,attributes);
         }
         using var memory = new MemoryStream();
-        upscaled.Save(memory, ImageFormat.Png);
+        upscaled.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
         using var pix = Pix.LoadFromMemory(memory.ToArray());
         using var page = engine.Process(pix, PageSegMode.SparseText);
         using var iterator = page.GetIterator();
