@@ -119,10 +119,9 @@ public sealed class CoreWebView2
     private readonly Dictionary<string, (CoreWebView2DownloadStartingEventArgs? Args, bool Done)> downloading = new();
     private bool failed;
 
-    private CoreWebView2(WebView2Control control, DevTools tools, string target, string session)
+    private CoreWebView2(WebView2Control control, DevTools tools, string target, string session, string downloads)
     {
-        this.control = control; this.tools = tools; this.target = target; this.session = session;
-        downloads = Path.Combine(Path.GetTempPath(), "webview2-downloads-" + Guid.NewGuid().ToString("N"));
+        this.control = control; this.tools = tools; this.target = target; this.session = session; this.downloads = downloads;
     }
 
     public CoreWebView2Settings Settings { get; } = new();
@@ -139,11 +138,11 @@ public sealed class CoreWebView2
     public event EventHandler<CoreWebView2PermissionRequestedEventArgs>? PermissionRequested { add { } remove { } }
     public event EventHandler<CoreWebView2DownloadStartingEventArgs>? DownloadStarting;
 
-    internal static async Task<CoreWebView2> Attach(WebView2Control control, DevTools tools)
+    internal static async Task<CoreWebView2> Attach(WebView2Control control, DevTools tools, string downloads)
     {
         var target = (await tools.Send("Target.createTarget", new { url = "about:blank" })).GetProperty("targetId").GetString()!;
         var session = (await tools.Send("Target.attachToTarget", new { targetId = target, flatten = true })).GetProperty("sessionId").GetString()!;
-        var core = new CoreWebView2(control, tools, target, session);
+        var core = new CoreWebView2(control, tools, target, session, downloads);
         tools.Event += core.Receive;
         await core.Send("Page.enable");
         await core.Send("Runtime.enable");

@@ -26,7 +26,7 @@ public class WebView2 : Control
         if (CoreWebView2 != null) return;
         environment ??= await CoreWebView2Environment.CreateAsync();
         (browser, tools) = await environment.Launch();
-        CoreWebView2 = await CoreWebView2.Attach(this, tools);
+        CoreWebView2 = await CoreWebView2.Attach(this, tools, Path.Combine(environment.UserDataFolder, "Downloads"));
         await Resized();
     }
 
