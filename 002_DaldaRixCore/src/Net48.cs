@@ -34,7 +34,9 @@ namespace DaldaRix.Core
 {
     public static partial class Matching
     {
-        private static readonly Regex clockPattern = new(@"[-−]?([0-9]{1,3}):([0-5][0-9])(?:[.,:]([0-9]{1,3}))?", RegexOptions.CultureInvariant);
+        // Built from the declaration's own attribute, so both frameworks read the same pattern.
+        private static readonly Regex clockPattern = typeof(Matching).GetMethod(nameof(ClockPattern), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .GetCustomAttributes(typeof(GeneratedRegexAttribute), false).Cast<GeneratedRegexAttribute>().Select(attribute => new Regex(attribute.Pattern, attribute.Options)).Single();
         private static partial Regex ClockPattern() => clockPattern;
     }
 

@@ -244,19 +244,18 @@ public sealed class CoreWebView2
     /// </summary>
     private void Download(string guid, JsonElement? begin)
     {
-        downloading.TryGetValue(guid, out var state);
+        (CoreWebView2DownloadStartingEventArgs? Args, bool Done) state;
         if (begin is { } values)
         {
             var suggested = Path.GetFileName(values.GetProperty("suggestedFilename").GetString()!);
             var args = new CoreWebView2DownloadStartingEventArgs(new CoreWebView2DownloadOperation(values.GetProperty("url").GetString()!),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", suggested));
-            downloading[guid] = (null, false);
             DownloadStarting?.Invoke(this, args);
             downloading.TryGetValue(guid, out state);
             state.Args = args;
             if (args.Cancel && !state.Done) _ = tools.Send("Browser.cancelDownload", new { guid });
         }
-        else state.Done = true;
+        else { downloading.TryGetValue(guid, out state); state.Done = true; }
         downloading[guid] = state;
         if (state.Args is null || !state.Done) return;
         downloading.Remove(guid);
