@@ -31,7 +31,9 @@ public class WebView2 : Control
     }
 
     /// <summary>
-    /// Takes a new screenshot; a request while one is under way takes one more after it.
+    /// Takes a new screenshot; a request while one is under way takes one more after it. Chromium may
+    /// never answer a capture sent while a document is being replaced, so one is waited for briefly
+    /// and then taken again.
     /// </summary>
     internal async void Repaint()
     {
@@ -42,7 +44,9 @@ public class WebView2 : Control
             do
             {
                 again = false;
-                var answer = await CoreWebView2.Send("Page.captureScreenshot", new { format = "png" });
+                var capture = CoreWebView2.Send("Page.captureScreenshot", new { format = "png" });
+                if (await Task.WhenAny(capture, Task.Delay(3000)) != capture) { again = true; continue; }
+                var answer = await capture;
                 // Mono's libgdiplus draws an image still read from its stream as nothing, so a plain
                 // bitmap copy is kept.
                 Image image;
