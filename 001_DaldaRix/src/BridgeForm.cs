@@ -84,8 +84,9 @@ sealed class BridgeForm : Form
     start.Click+=(_,_)=>StartFollowing();timer.Tick+=async(_,_)=>await Tick();
     Shown+=async(_,_)=>await Initialize();
     FormClosing+=(_,_)=>{shuttingDown=true;generation++;timer.Stop();following=false;};
-    // If a tick is still running, its finally block disposes the OCR engine once shuttingDown is
-    // set. Disposing here only when idle avoids freeing it while Task.Run is still reading.
+    // If a tick, zone test, calibration or OCR check is still running, its finally block disposes
+    // the OCR engine once shuttingDown is set. Disposing here only when idle avoids freeing it
+    // while Task.Run is still reading.
     FormClosed+=(_,_)=>{timer.Dispose();if(!busy)ocr?.Dispose();};
     RefreshWindows();
   }
@@ -177,7 +178,7 @@ sealed class BridgeForm : Form
       SetStatus("Zones enregistrées. Chargez vos morceaux puis cliquez Tester les zones.");
     }
     catch(Exception ex){SetStatus("Calibration impossible : "+Readable(ex));}
-    finally{busy=false;}
+    finally{busy=false;if(shuttingDown){ocr?.Dispose();ocr=null;}}
   }
   async Task TestZones()
   {
@@ -210,7 +211,7 @@ sealed class BridgeForm : Form
     }
     catch(Exception ex)
     {var note="Test impossible : "+Readable(ex);if(version==generation&&!shuttingDown){SetStatus(note);Publish(new DetectionResult("unavailable",null,null,note));}}
-    finally{busy=false;}
+    finally{busy=false;if(shuttingDown){ocr?.Dispose();ocr=null;}}
   }
   AudibleScope? SignalScope()
   {
@@ -294,7 +295,7 @@ sealed class BridgeForm : Form
       if(!shuttingDown)SetStatus(ok?"OCR local vérifié sur images de test. Calibrez maintenant votre vraie fenêtre DJ.":"OCR initialisé, mais le test n’a pas confirmé titre/artiste/compteur. Testez des zones plus lisibles.");
     }
     catch(Exception ex){if(!shuttingDown)SetStatus("OCR indisponible : "+Readable(ex)+" Vérifiez Visual C++ x64 et le dossier tessdata.");}
-    finally{busy=false;}
+    finally{busy=false;if(shuttingDown){ocr?.Dispose();ocr=null;}}
   }
 
   async Task Initialize()
