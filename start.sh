@@ -6,7 +6,7 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 url=${DALDARIX_WEBAPP_URL:-http://127.0.0.1:5080}
 dotnet build "$here/DaldaRix.sln" -nologo -v q
-out=$here/001_DaldaRix/bin/Debug/net48
+out=$here/DaldaRix/bin/Debug/net48
 
 # Tesseract's loader looks for its Windows library names in x64/ beside the exe.
 for lib in /usr/lib/x86_64-linux-gnu /usr/lib/aarch64-linux-gnu; do
