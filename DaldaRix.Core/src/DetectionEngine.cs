@@ -24,10 +24,10 @@ public sealed class DetectionEngine
             previous.Remove(key);
         }
         bool[] motion = new bool[observations.Count];
-        for (int zero = 0; zero < observations.Count; zero++)
+        for (int index = 0; index < observations.Count; index++)
         {
-            int deck = zero + 1;
-            DeckObservation observation = observations[zero];
+            int deck = index + 1;
+            DeckObservation observation = observations[index];
             CatalogTrack? track = observation.Track;
             if (track is null || !Protocol.ValidateTrack(track) || observation.Clocks.Any(value => !double.IsFinite(value)))
             {
@@ -41,13 +41,13 @@ public sealed class DetectionEngine
             bool comparable = same && sequential && before!.Clocks.Length == observation.Clocks.Length;
             int[] direction = new int[observation.Clocks.Length];
             int[] streak = new int[observation.Clocks.Length];
-            for (int zeroClock = 0; zeroClock < observation.Clocks.Length; zeroClock++)
+            for (int clock = 0; clock < observation.Clocks.Length; clock++)
             {
-                double delta = comparable ? observation.Clocks[zeroClock] - before!.Clocks[zeroClock] : 0;
+                double delta = comparable ? observation.Clocks[clock] - before!.Clocks[clock] : 0;
                 // A change counts only between 0.1 and min(5, elapsed + 1.5); after 1 s, a 3 s
                 // jump gives direction 0 and resets that streak.
-                direction[zeroClock] = Math.Abs(delta) >= 0.1 && Math.Abs(delta) <= Math.Min(5, elapsed + 1.5) ? Math.Sign(delta) : 0;
-                streak[zeroClock] = direction[zeroClock] == 0 ? 0 : comparable && before!.Direction[zeroClock] == direction[zeroClock] ? before.Streak[zeroClock] + 1 : 1;
+                direction[clock] = Math.Abs(delta) >= 0.1 && Math.Abs(delta) <= Math.Min(5, elapsed + 1.5) ? Math.Sign(delta) : 0;
+                streak[clock] = direction[clock] == 0 ? 0 : comparable && before!.Direction[clock] == direction[clock] ? before.Streak[clock] + 1 : 1;
             }
             // Stamped when a clock moved the same way twice running; otherwise kept only while the
             // same track stays sequential.
@@ -56,7 +56,7 @@ public sealed class DetectionEngine
             previous[deck] = new Previous(track.Id, observation.Clocks.ToArray(), now, movement, stable, direction, streak);
             // Example: samples at 0, 1 and 2 s with a clock rising 1 s each reach streak 2 and
             // stable 3 at t=2, the earliest motion.
-            motion[zero] = stable >= 3 && now - movement <= 2.5;
+            motion[index] = stable >= 3 && now - movement <= 2.5;
         }
         DeckObservation selected = observations[selectedDeck - 1];
         if (selected.Track is null || !Protocol.ValidateTrack(selected.Track))
