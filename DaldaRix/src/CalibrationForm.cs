@@ -100,9 +100,9 @@ internal sealed class CalibrationForm : Form
         for (var deck = 0; deck < regions.Count; deck++)
         {
             var r = regions[deck];
-            var r2 = new Rectangle((int)(display.X + r[0] * display.Width), (int)(display.Y + r[1] * display.Height), (int)(r[2] * display.Width), (int)(r[3] * display.Height));
-            e.Graphics.DrawRectangle(pen, r2);
-            e.Graphics.DrawString($"Platine {deck + 1}", Font, Brushes.White, r2.Location);
+            var frame = new Rectangle((int)(display.X + r[0] * display.Width), (int)(display.Y + r[1] * display.Height), (int)(r[2] * display.Width), (int)(r[3] * display.Height));
+            e.Graphics.DrawRectangle(pen, frame);
+            e.Graphics.DrawString($"Platine {deck + 1}", Font, Brushes.White, frame.Location);
         }
         if (start is not null) e.Graphics.DrawRectangle(pen, selection);
     }
