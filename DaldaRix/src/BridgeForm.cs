@@ -317,12 +317,11 @@ sealed class BridgeForm : Form
     catch(WebView2RuntimeNotFoundException){Missing("Microsoft Edge WebView2 Runtime est nécessaire.", "https://developer.microsoft.com/microsoft-edge/webview2/");}
     catch(Exception ex){SetStatus("Démarrage impossible : "+Readable(ex));}
   }
-  static bool SameOrigin(Uri a,Uri b){return Protocol.SameOrigin(a,b);}
   /// <summary>
   /// Trusted means an absolute URI with the same origin as the current page and no user-info part.
   /// Navigation, frames, messages, publishing and downloads all go through this check.
   /// </summary>
-  bool Trusted(string uri){return Uri.TryCreate(uri,UriKind.Absolute,out var u)&&SameOrigin(u,page)&&string.IsNullOrEmpty(u.UserInfo);}
+  bool Trusted(string uri){return Uri.TryCreate(uri,UriKind.Absolute,out var u)&&Protocol.SameOrigin(u,page)&&string.IsNullOrEmpty(u.UserInfo);}
   async Task LoadPage()
   {
     // Switching page drops the catalogue, event and tested decks. Data received from the previous
@@ -375,10 +374,9 @@ sealed class BridgeForm : Form
 
   void Receive(object? sender,CoreWebView2WebMessageReceivedEventArgs args)
   {
-    var source=args.Source;
     // Both the message's source and the page currently shown must be on the trusted origin.
     // Messages over 200000 characters are ignored before parsing.
-    if(!Trusted(source)||!Trusted(web.Source?.AbsoluteUri??"")||args.WebMessageAsJson.Length>200000)return;
+    if(!Trusted(args.Source)||!Trusted(web.Source?.AbsoluteUri??"")||args.WebMessageAsJson.Length>200000)return;
     try
     {
       using var doc=JsonDocument.Parse(args.WebMessageAsJson);var root=doc.RootElement;
@@ -435,8 +433,7 @@ sealed class BridgeForm : Form
     var observed=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     try
     {
-      var image=await WindowCapture.Take(window);
-      using(image)
+      using(var image=await WindowCapture.Take(window))
       {
         // The generation counter is bumped by Stop, InvalidateScope, StartFollowing and
         // FormClosing. Each async step captures it first and abandons its result if it changed
