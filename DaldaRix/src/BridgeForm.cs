@@ -200,7 +200,7 @@ sealed class BridgeForm : Form
         return zones.Regions.Select(r=>ocr.Read(image,r,tracks)).ToArray();
       });
       if(version!=generation||shuttingDown||!window.Valid())return;
-      if(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()-observed>6000)
+      if(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()-observed>Protocol.CaptureTtlMilliseconds)
         throw new InvalidOperationException("Reconnaissance trop lente. Réduisez les zones aux titres, artistes et compteurs.");
       // The ready decks are 1-based deck numbers.
       testedDecks=CalibrationAudit.ReadyDecks(observations,zones.Regions);
@@ -454,7 +454,7 @@ sealed class BridgeForm : Form
         if(version!=generation||shuttingDown||!window.Valid())return;
         // The 6000 ms budget is measured from before the capture, so it covers capture plus OCR. A
         // slower result is dropped rather than reported as current.
-        if(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()-observed>6000)
+        if(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()-observed>Protocol.CaptureTtlMilliseconds)
         {engine.Reset();Publish(new DetectionResult("unavailable",null,null,"Reconnaissance trop lente. Agrandissez les métadonnées ou réduisez les zones."));return;}
         // The signal is read again after OCR. The audible deck must be unchanged, and the signal
         // taken at the start must still validate at the current time. Otherwise the OCR result
