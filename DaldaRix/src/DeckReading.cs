@@ -254,5 +254,5 @@ internal sealed class DeckOcr : IDisposable
 // Mémoire des zones choisies par l’opérateur et du rapport largeur/hauteur de la fenêtre.
 internal sealed record SavedCalibration(double[][] Regions, double Aspect)
 {
-    internal bool Valid(int count) => new DaldaRix.Core.Calibration(Regions, Aspect).ValidFor(count);
+    internal bool Valid(int count) => new Calibration(Regions, Aspect).ValidFor(count);
 }
