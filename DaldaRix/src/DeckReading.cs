@@ -182,11 +182,11 @@ internal static class WindowCapture
                 // during the await.
                 if (!window.Valid()) throw new InvalidOperationException("La fenêtre DJ n’est plus disponible.");
                 var bitmap = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
-                var lock_ = bitmap.LockBits(new Rectangle(0, 0, size.Width, size.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                var bits = bitmap.LockBits(new Rectangle(0, 0, size.Width, size.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                 // Copied row by row because the bitmap stride can exceed Width*4 while the
                 // captured bytes are tightly packed.
-                try { for (int y = 0; y < size.Height; y++) Marshal.Copy(data, y * size.Width * 4, lock_.Scan0 + y * lock_.Stride, size.Width * 4); }
-                finally { bitmap.UnlockBits(lock_); }
+                try { for (int y = 0; y < size.Height; y++) Marshal.Copy(data, y * size.Width * 4, bits.Scan0 + y * bits.Stride, size.Width * 4); }
+                finally { bitmap.UnlockBits(bits); }
                 // If the wait already timed out or failed, nobody will receive this bitmap, so it
                 // is disposed here.
                 if (!completion.TrySetResult(bitmap)) bitmap.Dispose();
